@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/../.."
 port=${FEED_PORT:-8181}
-dotnet build -v quiet -nologo >/dev/null
+dotnet build -v quiet -nologo
 export MONO_IOMAP=all localAppData="$PWD/.run" http_proxy="http://127.0.0.1:$port"
 mono stubs/WeatherFeed/bin/Debug/net48/WeatherFeed.exe "$port" &
 feed=$!
