@@ -7,6 +7,7 @@ using System.Xml;
 using System.Windows;
 using Hp.TouchSmart.SmartletShared;
 using System.Timers;
+using System.Security;
 
 namespace ExternalWeatherLibrary
 {
@@ -206,7 +207,7 @@ namespace ExternalWeatherLibrary
                 _stringData.AppendLine("<weatherRoot>");
                 // The original, unsplit settings string is written back, so any extra fields after
                 // the third are kept as they were.
-                _stringData.AppendLine("<ParametersString>" + paramString + "</ParametersString>");
+                _stringData.AppendLine("<ParametersString>" + SecurityElement.Escape(paramString) + "</ParametersString>");
                 
                 String dateString1 = todayNode.Attributes.GetNamedItem("date").Value; // INPUT DATE CONVERSION PROCESS FOR DAY 1
                 // DateTime.Parse uses the current culture, so a date format the culture does not
@@ -235,9 +236,9 @@ namespace ExternalWeatherLibrary
                 }
                 // &#176; is the XML character reference for the degree sign, so the saved file
                 // holds, for example, "73°F" once it is parsed.
-                _stringData.AppendLine("<TempDay1>" + weatherDay1Temp + "&#176;" + unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper() + "</TempDay1>");
-                _stringData.AppendLine("<PlaceName>" + locationNode.Attributes.GetNamedItem("city").Value.ToUpper() + "</PlaceName>");
-                _stringData.AppendLine("<StatusDay1>" + todayNode.Attributes.GetNamedItem("text").Value.ToUpper() + "</StatusDay1>");
+                _stringData.AppendLine("<TempDay1>" + SecurityElement.Escape(weatherDay1Temp) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</TempDay1>");
+                _stringData.AppendLine("<PlaceName>" + SecurityElement.Escape(locationNode.Attributes.GetNamedItem("city").Value.ToUpper()) + "</PlaceName>");
+                _stringData.AppendLine("<StatusDay1>" + SecurityElement.Escape(todayNode.Attributes.GetNamedItem("text").Value.ToUpper()) + "</StatusDay1>");
                 // Forecast entries are numbered from 1 in document order. The first one is taken
                 // as today's high and low.
                 XmlNodeList forecastList = root.SelectNodes("/rss/channel/item/forecast");
@@ -248,16 +249,16 @@ namespace ExternalWeatherLibrary
                     // element or an icon.
                     if (i == 1)
                     {
-                        _stringData.AppendLine("<HighTempDay" + i + ">" + forecastNode.Attributes.GetNamedItem("high").Value + "&#176;" + unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper() + "</HighTempDay" + i + ">");
-                        _stringData.AppendLine("<LowTempDay" + i + ">" + forecastNode.Attributes.GetNamedItem("low").Value + "&#176;" + unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper() + "</LowTempDay" + i + ">");
+                        _stringData.AppendLine("<HighTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
+                        _stringData.AppendLine("<LowTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
                     }
                     else
                     {
                         // Later entries get "H: " and "L: " prefixes, a day name, and an icon in
                         // slot i.
-                        _stringData.AppendLine("<HighTempDay" + i + ">H: " + forecastNode.Attributes.GetNamedItem("high").Value + "&#176;" + unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper() + "</HighTempDay" + i + ">");
-                        _stringData.AppendLine("<LowTempDay" + i + ">L: " + forecastNode.Attributes.GetNamedItem("low").Value + "&#176;" + unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper() + "</LowTempDay" + i + ">");
-                        _stringData.AppendLine("<Day" + i +">" + forecastNode.Attributes.GetNamedItem("day").Value.ToUpper() + "</Day" + i + ">");
+                        _stringData.AppendLine("<HighTempDay" + i + ">H: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
+                        _stringData.AppendLine("<LowTempDay" + i + ">L: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
+                        _stringData.AppendLine("<Day" + i +">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("day").Value.ToUpper()) + "</Day" + i + ">");
                         weatherCode = forecastNode.Attributes.GetNamedItem("aws-code").Value;
                    
                         // Basically like what we did up top, except for future weather.

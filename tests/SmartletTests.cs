@@ -186,6 +186,7 @@ namespace ExternalWeatherLibrary.Tests
             Assert.Equal("10001", Data("ParametersString"));
             Assert.Equal("NEW YORK", Data("PlaceName"));
             Assert.Equal("38°F", Data("TempDay1"));
+            Assert.Equal("RAIN & SLEET", Data("StatusDay1"));
         }
 
         [Fact]
