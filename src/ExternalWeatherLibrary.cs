@@ -22,6 +22,7 @@ namespace ExternalWeatherLibrary
         ISmartletSetting _config;
 
         private ExternalResource ResEntries;
+        private System.Timers.Timer _weatherUpdate;
         
         /// <summary>
         /// The order here matters. The resource file must be loaded before GetDataFileName reads
@@ -45,6 +46,7 @@ namespace ExternalWeatherLibrary
                 System.Timers.Timer weatherUpdate = new System.Timers.Timer(3 * 60 * 60 * 1000); // 3 hours in milliseconds
                 weatherUpdate.Elapsed += new ElapsedEventHandler(weatherUpdate_Elapsed);
                 weatherUpdate.Enabled = true;
+                _weatherUpdate = weatherUpdate;
             });
             new Thread(weatherThreadRef).Start();
             
@@ -82,7 +84,7 @@ namespace ExternalWeatherLibrary
 
         public void Unregister()
         {
-
+            if (_weatherUpdate != null) _weatherUpdate.Dispose();
         }
 
         void RefreshXAML()
@@ -150,7 +152,7 @@ namespace ExternalWeatherLibrary
             if (paramArray == null) paramArray = new string[] { "95014" };
             
             // "theXML" is the XML URL that we reference when grabbing our weather information.
-            Uri theXML = new Uri("http://datafeed.weatherbug.com/GetXml.aspx?RequestType=103&PartnerID=YOUR_PARTNER_ID&" + derivedPartition + "=" + paramArray[0] + "&UnitType=" + unitType);
+            Uri theXML = new Uri("http://datafeed.weatherbug.com/GetXml.aspx?RequestType=103&PartnerID=YOUR_PARTNER_ID&" + Uri.EscapeDataString(derivedPartition) + "=" + Uri.EscapeDataString(paramArray[0]) + "&UnitType=" + Uri.EscapeDataString(unitType));
 
             // The following try/catch checks for data grab from the weather feed URL.  If this does not connect or the data source is invalid, weather screen will not display.
             try
@@ -159,10 +161,16 @@ namespace ExternalWeatherLibrary
                 tRequest.Method = "GET";
                 HttpWebResponse tResponse = (HttpWebResponse)tRequest.GetResponse();
                 Stream dataStream = tResponse.GetResponseStream();
-                // The whole response is parsed before the response is closed. A malformed body
-                // throws an XmlException, which is swallowed by the general catch below.
-                doc.Load(dataStream);
-                tResponse.Close();
+                // The response is closed even when a malformed body throws an XmlException, which
+                // is swallowed by the general catch below.
+                try
+                {
+                    doc.Load(dataStream);
+                }
+                finally
+                {
+                    tResponse.Close();
+                }
 
                 // The documentElement loads all the XML data as an XML element.
                 XmlElement root = doc.DocumentElement;
