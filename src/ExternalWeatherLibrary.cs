@@ -106,7 +106,7 @@ namespace ExternalWeatherLibrary
             _controller.ExecuteCmd("state", new object[] { "rootElement", stState, true });
             // The same resource path is used both to read the settings and, by file name only, to
             // choose where CreateXMLFile writes.
-            string xmlFile = (string)ResEntries["xmlData"].Value.ToString();
+            string xmlFile = ResEntries["xmlData"].Value.ToString();
 
             XmlDocument docSettings = new XmlDocument();
             docSettings.Load(xmlFile);
@@ -180,7 +180,7 @@ namespace ExternalWeatherLibrary
                 CollapseAllImages(); // We want to collapse all weather images first before anything else occurs to ensure we are displaying the
                 // correct weather.
 
-                string xml = root.OuterXml.ToString().Replace("aws:", ""); // This removes the "aws:" prefix that is part of the XML data feed.
+                string xml = root.OuterXml.Replace("aws:", ""); // This removes the "aws:" prefix that is part of the XML data feed.
                 // Without this, the node lookups below would find nothing.
                 doc.LoadXml(xml); // This Loads the XML data as a full XML file once the prefix has been removed.
                 // The document is re-parsed after the prefix is stripped, so root must be taken
