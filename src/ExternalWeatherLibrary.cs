@@ -152,7 +152,7 @@ namespace ExternalWeatherLibrary
             if (paramArray == null) paramArray = new string[] { "95014" };
             
             // "theXML" is the XML URL that we reference when grabbing our weather information.
-            Uri theXML = new Uri("http://datafeed.weatherbug.com/GetXml.aspx?RequestType=103&PartnerID=YOUR_PARTNER_ID&" + Uri.EscapeDataString(derivedPartition) + "=" + Uri.EscapeDataString(paramArray[0]) + "&UnitType=" + Uri.EscapeDataString(unitType));
+            Uri theXML = new Uri(DatafeedInfo.feedURL + Uri.EscapeDataString(derivedPartition) + "=" + Uri.EscapeDataString(paramArray[0]) + "&UnitType=" + Uri.EscapeDataString(unitType));
 
             // The following try/catch checks for data grab from the weather feed URL.  If this does not connect or the data source is invalid, weather screen will not display.
             try
@@ -180,18 +180,18 @@ namespace ExternalWeatherLibrary
                 CollapseAllImages(); // We want to collapse all weather images first before anything else occurs to ensure we are displaying the
                 // correct weather.
 
-                string xml = root.OuterXml.Replace("aws:", ""); // This removes the "aws:" prefix that is part of the XML data feed.
+                string xml = root.OuterXml.Replace(DatafeedInfo.feedNamespace, ""); // This removes the "aws:" prefix that is part of the XML data feed.
                 // Without this, the node lookups below would find nothing.
                 doc.LoadXml(xml); // This Loads the XML data as a full XML file once the prefix has been removed.
                 // The document is re-parsed after the prefix is stripped, so root must be taken
                 // again. The old element would still belong to the prefixed tree.
                 root = doc.DocumentElement; // Another step to ensure nothing is screwed up with the XML data load.
                 // Here we are specifying that we would like nodes for the weather condition, weather unit, and weather location.
-                XmlNode todayNode = root.SelectSingleNode("/rss/channel/item/condition");    // For the Weather condition, weather temp and weather date.
+                XmlNode todayNode = root.SelectSingleNode(DatafeedInfo.todayNode);    // For the Weather condition, weather temp and weather date.
                 // Units and location are read only through their attributes below. A missing node
                 // throws and ends the refresh with no file written.
-                XmlNode unitNode = root.SelectSingleNode("/rss/channel/units"); // For weather temp
-                XmlNode locationNode = root.SelectSingleNode("/rss/channel/location"); // For the weather location
+                XmlNode unitNode = root.SelectSingleNode(DatafeedInfo.unitsNode); // For weather temp
+                XmlNode locationNode = root.SelectSingleNode(DatafeedInfo.locationNode); // For the weather location
 
                 // Get the code for our Weather condition image selection.  Since there are so many X amount of Weather Conditions, a mapping method is
                 // used to make selecting the proper weather image easier.
@@ -249,7 +249,7 @@ namespace ExternalWeatherLibrary
                 _stringData.AppendLine("<StatusDay1>" + SecurityElement.Escape(todayNode.Attributes.GetNamedItem("text").Value.ToUpper()) + "</StatusDay1>");
                 // Forecast entries are numbered from 1 in document order. The first one is taken
                 // as today's high and low.
-                XmlNodeList forecastList = root.SelectNodes("/rss/channel/item/forecast");
+                XmlNodeList forecastList = root.SelectNodes(DatafeedInfo.forecastNode);
                 int i = 1;
                 foreach (XmlNode forecastNode in forecastList)
                 {
