@@ -101,9 +101,9 @@ namespace ExternalWeatherLibrary
         void RefreshVisualState()
         {
             XmlDocument doc = new XmlDocument();
-            StringBuilder _stringData = new StringBuilder();
-            string stState = IsActive ? "Active" : "Inactive";
-            _controller.ExecuteCmd("state", new object[] { "rootElement", stState, true });
+            StringBuilder stringData = new StringBuilder();
+            string strState = IsActive ? "Active" : "Inactive";
+            _controller.ExecuteCmd("state", new object[] { "rootElement", strState, true });
             // The same resource path is used both to read the settings and, by file name only, to
             // choose where CreateXMLFile writes.
             string xmlFile = ResEntries["xmlData"].Value.ToString();
@@ -211,24 +211,24 @@ namespace ExternalWeatherLibrary
                 CreateWeatherImage(newCode, 1); // This creates the weather conditions (cloudy, day, partlycloudy, etc.)
                 
                 // Build the data file contents.
-                _stringData.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\" ?>");
-                _stringData.AppendLine("<weatherRoot>");
+                stringData.AppendLine("<?xml version=\"1.0\" encoding=\"utf-8\" ?>");
+                stringData.AppendLine("<weatherRoot>");
                 // The original, unsplit settings string is written back, so any extra fields after
                 // the third are kept as they were.
-                _stringData.AppendLine("<ParametersString>" + SecurityElement.Escape(paramString) + "</ParametersString>");
+                stringData.AppendLine("<ParametersString>" + SecurityElement.Escape(paramString) + "</ParametersString>");
                 
                 String dateString1 = todayNode.Attributes.GetNamedItem("date").Value; // INPUT DATE CONVERSION PROCESS FOR DAY 1
                 // DateTime.Parse uses the current culture, so a date format the culture does not
                 // accept throws and no file is written.
                 DateTime day1 = DateTime.Parse(dateString1);
-                _stringData.AppendLine("<Forecast>TODAY'S FORECAST</Forecast>");
-                _stringData.AppendLine("<strHighTemp>High:</strHighTemp>");
-                _stringData.AppendLine("<strLowTemp>Low:</strLowTemp>");
-                _stringData.AppendLine("<Date>" + day1.Day + "</Date>");
-                _stringData.AppendLine("<Month>" + day1.ToString("MMM").ToUpper() + "</Month>");
+                stringData.AppendLine("<Forecast>TODAY'S FORECAST</Forecast>");
+                stringData.AppendLine("<strHighTemp>High:</strHighTemp>");
+                stringData.AppendLine("<strLowTemp>Low:</strLowTemp>");
+                stringData.AppendLine("<Date>" + day1.Day + "</Date>");
+                stringData.AppendLine("<Month>" + day1.ToString("MMM").ToUpper() + "</Month>");
                 // The English enum name is cut to three letters. For example, Wednesday becomes
                 // "WED". DayOfWeek names do not depend on culture.
-                _stringData.AppendLine("<Day>" + day1.DayOfWeek.ToString().Remove(3).ToUpper() + "</Day>");
+                stringData.AppendLine("<Day>" + day1.DayOfWeek.ToString().Remove(3).ToUpper() + "</Day>");
                 string weatherDay1Temp;
                 try
                 {
@@ -244,9 +244,9 @@ namespace ExternalWeatherLibrary
                 }
                 // &#176; is the XML character reference for the degree sign, so the saved file
                 // holds, for example, "73°F" once it is parsed.
-                _stringData.AppendLine("<TempDay1>" + SecurityElement.Escape(weatherDay1Temp) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</TempDay1>");
-                _stringData.AppendLine("<PlaceName>" + SecurityElement.Escape(locationNode.Attributes.GetNamedItem("city").Value.ToUpper()) + "</PlaceName>");
-                _stringData.AppendLine("<StatusDay1>" + SecurityElement.Escape(todayNode.Attributes.GetNamedItem("text").Value.ToUpper()) + "</StatusDay1>");
+                stringData.AppendLine("<TempDay1>" + SecurityElement.Escape(weatherDay1Temp) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</TempDay1>");
+                stringData.AppendLine("<PlaceName>" + SecurityElement.Escape(locationNode.Attributes.GetNamedItem("city").Value.ToUpper()) + "</PlaceName>");
+                stringData.AppendLine("<StatusDay1>" + SecurityElement.Escape(todayNode.Attributes.GetNamedItem("text").Value.ToUpper()) + "</StatusDay1>");
                 // Forecast entries are numbered from 1 in document order. The first one is taken
                 // as today's high and low.
                 XmlNodeList forecastList = root.SelectNodes(DatafeedInfo.forecastNode);
@@ -257,16 +257,16 @@ namespace ExternalWeatherLibrary
                     // element or an icon.
                     if (i == 1)
                     {
-                        _stringData.AppendLine("<HighTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
-                        _stringData.AppendLine("<LowTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
+                        stringData.AppendLine("<HighTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
+                        stringData.AppendLine("<LowTempDay" + i + ">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
                     }
                     else
                     {
                         // Later entries get "H: " and "L: " prefixes, a day name, and an icon in
                         // slot i.
-                        _stringData.AppendLine("<HighTempDay" + i + ">H: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
-                        _stringData.AppendLine("<LowTempDay" + i + ">L: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
-                        _stringData.AppendLine("<Day" + i +">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("day").Value.ToUpper()) + "</Day" + i + ">");
+                        stringData.AppendLine("<HighTempDay" + i + ">H: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("high").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</HighTempDay" + i + ">");
+                        stringData.AppendLine("<LowTempDay" + i + ">L: " + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("low").Value) + "&#176;" + SecurityElement.Escape(unitNode.Attributes.GetNamedItem("temperature").Value.ToUpper()) + "</LowTempDay" + i + ">");
+                        stringData.AppendLine("<Day" + i +">" + SecurityElement.Escape(forecastNode.Attributes.GetNamedItem("day").Value.ToUpper()) + "</Day" + i + ">");
                         weatherCode = forecastNode.Attributes.GetNamedItem("aws-code").Value;
                    
                         // Basically like what we did up top, except for future weather.
@@ -281,10 +281,10 @@ namespace ExternalWeatherLibrary
                 }
                 
                 // Close the String Builder Data
-                _stringData.AppendLine("</weatherRoot>");
+                stringData.AppendLine("</weatherRoot>");
                 // The file is written only after every node has been read. A failure partway
                 // through leaves the previous file in place.
-                CreateXMLFile(_stringData.ToString(), xmlFile);
+                CreateXMLFile(stringData.ToString(), xmlFile);
             }
             // Catch statements in case of error.
             catch (WebException)
@@ -303,12 +303,12 @@ namespace ExternalWeatherLibrary
         /// </summary>
         public void CreateXMLFile(string xmlData, string filepath)
         {
-            string localAppDataLZ = SmartletPath();
-             //Extract file name from user_DefinedFilePath
+            string smartletPath = SmartletPath();
+             //Extract file name from filepath
             string weatherFileName = Path.GetFileName(filepath);
 
             //Build the target path after appending file name.
-            string weatherPath = localAppDataLZ + @"\Weather\" + weatherFileName; 
+            string weatherPath = smartletPath + @"\Weather\" + weatherFileName; 
 
             //Get target directory path.
             string targetDirPath = Path.GetDirectoryName(weatherPath);  
